@@ -13,8 +13,8 @@ namespace DataService
         {
             configFilePath = Assembly.GetExecutingAssembly().Location;
             // The config file sits in the assembly's own folder, e.g. C:\app\tool.exe gives
-            // C:\app\config.txt.
-            configFilePath = configFilePath.Substring(0, configFilePath.LastIndexOf("\\")) + "\\config.txt";
+            // C:\app\config.txt (/app/tool.dll gives /app/config.txt).
+            configFilePath = Path.Combine(Path.GetDirectoryName(configFilePath), "config.txt");
         }
         #region 成员字段
         static string _version { get; set; }

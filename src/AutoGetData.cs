@@ -756,7 +756,7 @@ namespace DataService
                         #endregion
 
                         #region 工单信息
-                        workOrderVNO = DBCache.GetNewWOVNO(corpID, modelCSS.工单类别, objDB);
+                        workOrderVNO = getvno(corpID, modelCSS.工单类别);
                         if (workOrderVNO == "")
                         {
                             succeed = false;
