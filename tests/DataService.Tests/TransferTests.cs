@@ -46,6 +46,29 @@ namespace DataService.Tests
         }
 
         [Fact]
+        public void TranportData_FailedStatementRollsBackTheRowAndLogsTheDatabaseMessage()
+        {
+            int corp = Hosts.Company();
+            string user = Hosts.NewName();
+            Hosts.Account(corp, user, "pw");
+            var web = Hosts.Vendor(user, "pw");
+            Hosts.CollectedRow(corp, user + "-1", "13600000004", "", "安装");
+            Hosts.Exec("ALTER TABLE SBI_用户产品信息 RENAME TO SBI_用户产品信息_moved");
+            try
+            {
+                Hosts.Round(() => Hosts.Scalar("SELECT COUNT(*) FROM SGD_工单采集日志 WHERE LogType=5 AND Detail LIKE '%SBI_用户产品信息%'") is long n && n > 0);
+            }
+            finally
+            {
+                Hosts.Exec("ALTER TABLE SBI_用户产品信息_moved RENAME TO SBI_用户产品信息");
+                web.Stop();
+            }
+
+            Assert.Equal(0L, Hosts.Scalar("SELECT COUNT(*) FROM SBI_用户信息 WHERE 电话1='13600000004'"));
+            Assert.Equal(0L, Hosts.Scalar("SELECT 状态 FROM SGD_工单自动采集 WHERE 系统单号=@p0", user + "-1"));
+        }
+
+        [Fact]
         public void TranportData_CustomerFoundByPhoneIsReusedAndPhonesMerged()
         {
             int corp = Hosts.Company();
