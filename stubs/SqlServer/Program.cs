@@ -248,39 +248,12 @@ namespace StandIn.SqlServer
             switch (type)
             {
                 case 0x26: // INTN
-                case 0x68: // BITN
                     {
                         r.ReadByte();
                         byte len = r.ReadByte();
                         if (len == 0) return null;
                         byte[] b = r.ReadBytes(len);
                         return len == 1 ? b[0] : len == 2 ? BitConverter.ToInt16(b, 0) : len == 4 ? BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
-                    }
-                case 0x6D: // FLTN
-                    {
-                        r.ReadByte();
-                        byte len = r.ReadByte();
-                        if (len == 0) return null;
-                        return len == 4 ? r.ReadSingle() : r.ReadDouble();
-                    }
-                case 0x6F: // DATETIMN
-                    {
-                        r.ReadByte();
-                        if (r.ReadByte() == 0) return null;
-                        DateTime day = new DateTime(1900, 1, 1).AddDays(r.ReadInt32());
-                        return day.AddMilliseconds(r.ReadUInt32() * 10 / 3.0).ToString("yyyy-MM-dd HH:mm:ss");
-                    }
-                case 0x6A: // DECIMALN
-                case 0x6C: // NUMERICN
-                    {
-                        r.ReadByte(); r.ReadByte();
-                        byte scale = r.ReadByte();
-                        byte len = r.ReadByte();
-                        if (len == 0) return null;
-                        bool positive = r.ReadByte() == 1;
-                        byte[] b = r.ReadBytes(len - 1).Concat(new byte[16]).Take(16).ToArray();
-                        decimal d = new decimal(BitConverter.ToInt32(b, 0), BitConverter.ToInt32(b, 4), BitConverter.ToInt32(b, 8), !positive, scale);
-                        return (double)d;
                     }
                 case 0xE7: // NVARCHAR
                 case 0xEF: // NCHAR
