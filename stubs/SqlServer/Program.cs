@@ -86,7 +86,7 @@ namespace StandIn.SqlServer
                     }
                 }
             }
-            catch (IOException) { }
+            catch (Exception) { } // a broken or unreadable request ends the connection
             finally
             {
                 lock (dbLock)
@@ -254,6 +254,13 @@ namespace StandIn.SqlServer
                         if (len == 0) return null;
                         byte[] b = r.ReadBytes(len);
                         return len == 1 ? b[0] : len == 2 ? BitConverter.ToInt16(b, 0) : len == 4 ? BitConverter.ToInt32(b, 0) : BitConverter.ToInt64(b, 0);
+                    }
+                case 0x6F: // DATETIMN
+                    {
+                        r.ReadByte();
+                        if (r.ReadByte() == 0) return null;
+                        DateTime day = new DateTime(1900, 1, 1).AddDays(r.ReadInt32());
+                        return day.AddMilliseconds(r.ReadUInt32() * 10 / 3.0).ToString("yyyy-MM-dd HH:mm:ss");
                     }
                 case 0xE7: // NVARCHAR
                 case 0xEF: // NCHAR
