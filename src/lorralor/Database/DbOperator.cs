@@ -105,7 +105,8 @@ namespace lorralor.Database
 
         public bool ExecSqlCommand(string sql)
         {
-            return ExecSqlCommandForAffectRow(sql) != -1;
+            int rows;
+            return execNonQuery(sql, null, out rows);
         }
 
         /// <summary>
@@ -113,17 +114,25 @@ namespace lorralor.Database
         /// </summary>
         public int ExecSqlCommandForAffectRow(string sql, SqlParameter[] parms = null)
         {
+            int rows;
+            return execNonQuery(sql, parms, out rows) ? rows : -1;
+        }
+
+        private bool execNonQuery(string sql, SqlParameter[] parms, out int rows)
+        {
+            rows = -1;
             try
             {
                 using (SqlCommand cmd = createCommand(sql, parms))
                 {
-                    return cmd.ExecuteNonQuery();
+                    rows = cmd.ExecuteNonQuery();
+                    return true;
                 }
             }
             catch (Exception ex)
             {
                 lastErrorMsg = ex.Message;
-                return -1;
+                return false;
             }
         }
 
