@@ -55,8 +55,8 @@ namespace DataService
             get
             {
                 if (string.IsNullOrEmpty(_autoupdate)) _autoupdate = Read("autoupdate", "true");
-                // Only the exact lowercase text "true" counts; "True" in the file reads as false.
-                return _autoupdate == "true";
+                // Any letter case of "true" counts, as in ReadBoolean.
+                return _autoupdate.ToLower() == "true";
             }
             set
             {
@@ -71,7 +71,7 @@ namespace DataService
             get
             {
                 if (string.IsNullOrEmpty(_isDebug)) _isDebug = Read("debug", "true");
-                return _isDebug == "true";
+                return _isDebug.ToLower() == "true";
             }
         }
         public static bool WriteLog
@@ -79,7 +79,7 @@ namespace DataService
             get
             {
                 if (string.IsNullOrEmpty(_isWriteLog)) _isWriteLog = Read("log", "true");
-                return _isWriteLog == "true";
+                return _isWriteLog.ToLower() == "true";
             }
         }
         public static string MainExe
@@ -206,10 +206,11 @@ namespace DataService
             {
                 // Takes the first adapter with IP enabled; colons are stripped, e.g.
                 // "00:1A:2B:3C:4D:5E" becomes "001A2B3C4D5E".
-                System.Management.ManagementClass mc = new System.Management.ManagementClass("Win32_NetworkAdapterConfiguration");
-                System.Management.ManagementObjectCollection moc = mc.GetInstances();
+                using System.Management.ManagementClass mc = new System.Management.ManagementClass("Win32_NetworkAdapterConfiguration");
+                using System.Management.ManagementObjectCollection moc = mc.GetInstances();
                 string MoAddress = null;
                 foreach (System.Management.ManagementObject mo in moc)
+                using (mo)
                 {
                     if ((bool)mo["IPEnabled"] == true)
                     {
@@ -218,7 +219,6 @@ namespace DataService
                         break;
                     }
                 }
-                moc.Dispose();
                 // Returns null when no adapter has IP enabled.
                 return MoAddress;
             }
@@ -233,18 +233,17 @@ namespace DataService
         //修改参数
         static void Write(string key, string value)
         {
-            string text = File.ReadAllText(configFilePath, Encoding.UTF8);
-            // An empty or missing-content file is never written to, so a setter on an empty config
-            // file only changes the cached field and nothing persists.
+            string text = File.Exists(configFilePath) ? File.ReadAllText(configFilePath, Encoding.UTF8) : "";
+            // An empty or missing file gets the key as its first line.
             if (!string.IsNullOrEmpty(text))
             {
-                if (text.IndexOf(key + "=") != -1)
+                if (text.IndexOf(key + "=", StringComparison.OrdinalIgnoreCase) != -1)
                 {
                     // The key is inserted into the pattern unescaped and matched
                     // case-insensitively, so a key like "log" also matches inside a longer key
-                    // ending in "log"; the captured line break is written back so the following
-                    // line stays separate.
-                    Regex regex = new Regex(string.Format("{0}=[^\\r\\n]*((\\r\\n)|$)", key), RegexOptions.IgnoreCase);
+                    // ending in "log"; the captured line break (CRLF or LF) is written back so the
+                    // following line stays separate.
+                    Regex regex = new Regex(string.Format("{0}=[^\\r\\n]*((\\r?\\n)|$)", key), RegexOptions.IgnoreCase);
                     text = regex.Replace(text, delegate(Match mc)
                     {
                         return string.Format("{0}={1}{2}", key, value, mc.Groups[1].Value);
@@ -253,12 +252,12 @@ namespace DataService
                 else
                 {
                     // Appended keys start with CRLF, which keeps the previous last line from
-                    // running into the new one; the file's other lines must also end in CRLF for
-                    // Read to stop at them.
+                    // running into the new one; Read stops at CRLF and at LF alike.
                     text += string.Format("\r\n{0}={1}", key, value);
                 }
                 File.WriteAllText(configFilePath, text, Encoding.UTF8);
             }
+            else File.WriteAllText(configFilePath, string.Format("{0}={1}", key, value), Encoding.UTF8);
         }
         /// <summary>
         /// 修改整数参数
@@ -282,10 +281,10 @@ namespace DataService
         //读取参数
         static string Read(string key)
         {
-            string conent = File.ReadAllText(configFilePath, Encoding.UTF8);
+            string conent = File.Exists(configFilePath) ? File.ReadAllText(configFilePath, Encoding.UTF8) : "";
             // The value must hold at least one character, so "key=" with nothing after it reads as
             // absent and returns an empty string.
-            Match m = new Regex(key + "=([^\\r\\n]+)((\\r\\n)|$)", RegexOptions.IgnoreCase).Match(conent);
+            Match m = new Regex(key + "=([^\\r\\n]+)((\\r?\\n)|$)", RegexOptions.IgnoreCase).Match(conent);
             if (m.Success)
                 return m.Groups[1].Value;
             else
@@ -294,10 +293,10 @@ namespace DataService
         //读取参数带默认值
         static string Read(string key, string def)
         {
-            string conent = File.ReadAllText(configFilePath, Encoding.UTF8);
-            // Same match as Read(key); a missing or empty value returns def instead, e.g. no
-            // "version=" line yields "1.0.0".
-            Match m = new Regex(key + "=([^\\r\\n]+)((\\r\\n)|$)", RegexOptions.IgnoreCase).Match(conent);
+            string conent = File.Exists(configFilePath) ? File.ReadAllText(configFilePath, Encoding.UTF8) : "";
+            // Same match as Read(key); a missing or empty value, or no config file, returns def
+            // instead, e.g. no "version=" line yields "1.0.0".
+            Match m = new Regex(key + "=([^\\r\\n]+)((\\r?\\n)|$)", RegexOptions.IgnoreCase).Match(conent);
             if (m.Success)
                 return m.Groups[1].Value;
             else
@@ -318,7 +317,7 @@ namespace DataService
         /// <returns>参数值</returns>
         static bool ReadBoolean(string key)
         {
-            // Compares case-insensitively, unlike the properties, so "True" reads as true here.
+            // Compares case-insensitively, as the properties do, so "True" reads as true here.
             return Read(key).ToLower() == "true";
         }
 

@@ -505,14 +505,14 @@ namespace DataService
                 {
                     Thread.Sleep(1000 * 60 * 30);
                     errTimes = 0;
-                    DoWork();
+                    ThreadPool.QueueUserWorkItem(delegate(object obj) { DoWork(); });
                     return;
                 }
 
                 System.Threading.Thread.Sleep(1000 * 60 * 3);
                 createNewDB();
                 objDB.ExecSqlCommand(string.Format("INSERT INTO SGD_工单采集日志(CorpID,LogType,Detail)VALUES(0,{0},'{1}\r\n{2}\r\n{3}')", (int)EnGetInfoLogTypeOld.未知异常, sqlStr(ex.Message), sqlStr(ex.StackTrace), sqlStr(ex.TargetSite)));
-                DoWork();
+                ThreadPool.QueueUserWorkItem(delegate(object obj) { DoWork(); });
             }
         }
 
@@ -557,6 +557,7 @@ namespace DataService
                 {
                     if (stopped) break;
                     rollBack = true;
+                    succeed = true;
                     objDB.BeginTrans();
                     while (true)
                     {
@@ -606,7 +607,7 @@ namespace DataService
                         if (!string.IsNullOrEmpty(tel1)) listStr.Add(string.Format("(电话1='{0}' OR 电话2='{0}' OR 电话3='{0}')", sqlStr(tel1)));
                         if (!string.IsNullOrEmpty(tel2)) listStr.Add(string.Format("(电话1='{0}' OR 电话2='{0}' OR 电话3='{0}')", sqlStr(tel2)));
                         if (!string.IsNullOrEmpty(dr["其它电话"].ToString())) listStr.Add(string.Format("(电话1='{0}' OR 电话2='{0}' OR 电话3='{0}')", sqlStr(dr["其它电话"])));
-                        DataRow drMI = objDB.ExecSqlForDataRow(string.Format("SELECT ID,电话1,电话2,电话3 FROM SBI_用户信息 WHERE CorpID={0} AND ({1})", corpID, string.Join(" OR ", listStr.ToArray())));
+                        DataRow drMI = listStr.Count == 0 ? null : objDB.ExecSqlForDataRow(string.Format("SELECT ID,电话1,电话2,电话3 FROM SBI_用户信息 WHERE CorpID={0} AND ({1})", corpID, string.Join(" OR ", listStr.ToArray())));
 
                         if (drMI == null)
                         {
@@ -802,6 +803,7 @@ namespace DataService
 
                         #region 工单日志
                         succeed = AddActionLog(workOrderVNO, "信息接入", "自动采集信息接入", corpID, objDB);
+                        if (!succeed) break;
 
                         //查询 修改状态
                         succeed = objDB.ExecSqlCommandForAffectRow(string.Format("UPDATE SGD_工单自动采集 SET 状态={0} WHERE AI={1}"
@@ -1000,7 +1002,7 @@ namespace DataService
                         {
                             positionID = positionInfo.PositionID.ToString();
                             townID = positionInfo.TownID.ToString();
-                            if (!string.IsNullOrEmpty(villageID)) villageID = positionInfo.VillageID.ToString();
+                            if (string.IsNullOrEmpty(villageID)) villageID = positionInfo.VillageID.ToString();
                             if (!string.IsNullOrEmpty(positionInfo.交通距离.ToString())) distance = positionInfo.交通距离.ToString();
                             break;
                         }
@@ -1021,7 +1023,8 @@ namespace DataService
             //如果配置表没有-从服务单位拿districtID
             if (string.IsNullOrEmpty(districtIDs)) districtIDs = objDB.ExecuteScalarForNotNull(string.Format("SELECT County FROM {1}ZZ_Unit WHERE ID={0}", corpID, lorralor.Database.DBConfig.LS_ComDB));
 
-            if (string.IsNullOrEmpty(districtIDs)) return;
+            //没有服务区县时 IN(NULL) 不取任何行，该公司得到空列表
+            if (string.IsNullOrEmpty(districtIDs)) districtIDs = "NULL";
 
             List<EnDistrict> listModel = DataHelper.GetEntityList<EnDistrict>(objDB.ExecSqlForTable(string.Format("SELECT ProvinceID,CityID,DistrictID,DistrictName FROM {1}COD_District WHERE DistrictID IN({0}) ORDER BY Sort", districtIDs, lorralor.Database.DBConfig.LS_ComDB)));
             dicCorpDistrict.Add(corpID, listModel);
@@ -1087,7 +1090,7 @@ namespace DataService
                 if (obj != null)
                 {
                     if (modelST == null) dicCSServiceType[brandID].Add(new EnCSServiceType { ID = Convert.ToInt32(obj), 产品品牌 = brandID, 厂商服务类别 = csServiceTypeName });
-                    else dicCSServiceType[brandID].Add(new EnCSServiceType { ID = Convert.ToInt32(obj), 产品品牌 = brandID, 厂商服务类别 = csServiceTypeName, 工单类别 = modelST.工单类别, 系统服务类别 = modelST.ID });
+                    else dicCSServiceType[brandID].Add(modelCSS = new EnCSServiceType { ID = Convert.ToInt32(obj), 产品品牌 = brandID, 厂商服务类别 = csServiceTypeName, 工单类别 = modelST.工单类别, 系统服务类别 = modelST.ID });
                 }
             }
             else if (modelCSS != null && modelCSS.系统服务类别 == 0)//解决新增后立马使用匹配不上问题
@@ -1118,7 +1121,7 @@ namespace DataService
                 if (obj != null)
                 {
                     if (modelST == null) dicCSServiceWay[brandID].Add(new EnCSServiceWay { ID = Convert.ToInt32(obj), 产品品牌 = brandID, 厂商服务方式 = csServiceWayName });
-                    else dicCSServiceWay[brandID].Add(new EnCSServiceWay { ID = Convert.ToInt32(obj), 产品品牌 = brandID, 厂商服务方式 = csServiceWayName, 系统服务方式 = modelST.ID });
+                    else dicCSServiceWay[brandID].Add(modelCSS = new EnCSServiceWay { ID = Convert.ToInt32(obj), 产品品牌 = brandID, 厂商服务方式 = csServiceWayName, 系统服务方式 = modelST.ID });
                 }
             }
             else if (modelCSS != null && modelCSS.系统服务方式 == 0)
@@ -1215,6 +1218,7 @@ namespace DataService
                     if (string.IsNullOrEmpty(productCode)) return;
 
                     DataRow drKind = objDB.ExecSqlForDataRow(string.Format("SELECT ID,产品名称,型号采集 FROM {2}SBI_产品品牌大类 WHERE 产品品牌={0} AND 产品大类='{1}'", brandID, sqlStr(kindName), lorralor.Database.DBConfig.LS_ComDB));
+                    if (drKind == null) return;
                     JObject jo = new JObject();
                     if (string.IsNullOrEmpty(modelID))
                     {
@@ -1232,7 +1236,7 @@ namespace DataService
                                 List<string> listSql = new List<string>();
                                 JArray ja = (JArray)joRoot["result"]["rows"];
                                 bool succeed = true;
-                                DbOperator objDBComm = DbBridge.GetDbOperator(DBConnStr.CommonConnStr);
+                                using DbOperator objDBComm = DbBridge.GetDbOperator(DBConnStr.CommonConnStr);
                                 foreach (JToken jt in ja)
                                 {
                                     JObject jotemp = (JObject)jt;
@@ -1253,7 +1257,6 @@ namespace DataService
                                 }
                                 modelID = objDBComm.ExecuteScalarForNotNull(string.Format("SELECT ID FROM SBI_产品型号 WHERE 产品品牌={0} AND 产品型号='{1}'", brandID, sqlStr(model)));
                                 objDBComm.ExecSqlCommand(string.Format("UPDATE SBI_产品品牌大类 SET 型号采集=1 WHERE ID={0}", drKind["ID"]));
-                                objDBComm.Dispose();
                             }
                             return;
                         }
@@ -1352,7 +1355,7 @@ namespace DataService
             string str;
             JObject jo = null;
 
-            DbOperator objDB = DbBridge.GetDbOperator(DBConnStr.DataConnStr);//线程开启可能会导致连接过多问题
+            using DbOperator objDB = DbBridge.GetDbOperator(DBConnStr.DataConnStr);//线程开启可能会导致连接过多问题
 
             var dt = objDB.ExecSqlForTable(string.Format("SELECT AI,品牌,登录帐号,登录密码,采集密码,结算公司,CorpID FROM SBC_厂商系统信息 WHERE 类型={0} AND CorpID={1} AND {2} AND 登录帐号 IS NOT NULL AND 登录密码 IS NOT NULL"
                                                             , (int)EnMerchantSystemType.工单采集, corpID
@@ -1444,7 +1447,7 @@ namespace DataService
             string str = "";
             JObject jo = null;
 
-            DbOperator objDB = DbBridge.GetDbOperator(DBConnStr.DataConnStr);//线程开启可能会导致连接过多问题
+            using DbOperator objDB = DbBridge.GetDbOperator(DBConnStr.DataConnStr);//线程开启可能会导致连接过多问题
 
             var dt = objDB.ExecSqlForTable(string.Format("SELECT AI,品牌,登录帐号,登录密码,采集密码,结算公司,CorpID FROM SBC_厂商系统信息 WHERE 类型={0} AND CorpID={1} AND 品牌 IS NOT NULL AND 登录帐号 IS NOT NULL AND 登录密码 IS NOT NULL", (int)EnMerchantSystemType.工单采集, corpID));
 

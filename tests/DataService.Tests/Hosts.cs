@@ -1,6 +1,7 @@
 using System.Data;
 using System.Data.SqlClient;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
@@ -60,6 +61,14 @@ namespace DataService.Tests
                 conn.Open();
                 cmd.ExecuteNonQuery();
             }
+        }
+
+        /// <summary>The connections to the SQL Server stand-in that are in use (idle pooled ones are closed first).</summary>
+        public static int ConnectionsInUse()
+        {
+            SqlConnection.ClearAllPools();
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port == sql.Port && c.State == TcpState.Established);
         }
 
         static SqlCommand Command(SqlConnection conn, string text, object[] values)

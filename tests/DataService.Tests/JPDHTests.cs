@@ -29,9 +29,12 @@ namespace DataService.Tests
             Hosts.Account(corp, user, "pw");
             var web = Hosts.Vendor(user, "pw", Order(user + "-1", "JP-" + user));
             WorkOrder(corp, user + "-1", 1);
+            int inUse = Hosts.ConnectionsInUse();
 
             Assert.True(AutoGetData.getJPDHByJPDH(corp, "1", "JP-" + user));
             web.Stop();
+
+            Assert.Equal(inUse, Hosts.ConnectionsInUse());
 
             Assert.Equal(new object[] { "JP-" + user, "NET-" + user + "-1", 120L }, Numbers(user + "-1"));
         }
@@ -61,9 +64,12 @@ namespace DataService.Tests
             var web = Hosts.Vendor(user, "pw", Order(user + "-old", "JP-1"), Order(user + "-new", "JP-2"));
             WorkOrder(corp, user + "-old", 7);
             WorkOrder(corp, user + "-new", 1);
+            int inUse = Hosts.ConnectionsInUse();
 
             AutoGetData.getJPDH(corp);
             web.Stop();
+
+            Assert.Equal(inUse, Hosts.ConnectionsInUse());
 
             Assert.Equal(new object[] { "JP-1", "NET-" + user + "-old", 120L }, Numbers(user + "-old"));
             Assert.Equal(DBNull.Value, Numbers(user + "-new")[0]);

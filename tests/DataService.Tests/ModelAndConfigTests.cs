@@ -32,6 +32,22 @@ namespace DataService.Tests
         }
 
         [Fact]
+        public void AppConfig_WithNoConfigFileKeysReadTheirDefaults()
+        {
+            string config = Path.Combine(AppContext.BaseDirectory, "config.txt");
+            File.Move(config, config + ".away");
+            try
+            {
+                Assert.Equal("1.0.0", AppConfig.Version);
+                Assert.Equal("", AppConfig.Area);
+            }
+            finally
+            {
+                File.Move(config + ".away", config, true);
+            }
+        }
+
+        [Fact]
         public void AppConfig_ValueSetIsWrittenToTheFileOnce()
         {
             AppConfig.CompanyName = "甲公司";

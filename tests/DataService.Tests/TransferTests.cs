@@ -53,10 +53,11 @@ namespace DataService.Tests
             Hosts.Account(corp, user, "pw");
             var web = Hosts.Vendor(user, "pw");
             Hosts.CollectedRow(corp, user + "-1", "13600000004", "", "安装");
+            Hosts.CollectedRow(corp, user + "-2", "13600000014", "", "清洗" + user);
             Hosts.Exec("ALTER TABLE SBI_用户产品信息 RENAME TO SBI_用户产品信息_moved");
             try
             {
-                Hosts.Round(() => Hosts.Scalar("SELECT COUNT(*) FROM SGD_工单采集日志 WHERE LogType=5 AND Detail LIKE '%SBI_用户产品信息%'") is long n && n > 0);
+                Hosts.Round(() => Hosts.Scalar("SELECT 状态 FROM SGD_工单自动采集 WHERE 系统单号=@p0", user + "-2") is long s && s != 0);
             }
             finally
             {
@@ -66,6 +67,25 @@ namespace DataService.Tests
 
             Assert.Equal(0L, Hosts.Scalar("SELECT COUNT(*) FROM SBI_用户信息 WHERE 电话1='13600000004'"));
             Assert.Equal(0L, Hosts.Scalar("SELECT 状态 FROM SGD_工单自动采集 WHERE 系统单号=@p0", user + "-1"));
+            Assert.Equal(1L, Hosts.Scalar("SELECT COUNT(*) FROM SGD_工单采集日志 WHERE LogType=5 AND Detail LIKE '%SBI_用户产品信息%'"));
+        }
+
+        [Fact]
+        public void TranportData_NewVendorServiceTypeNamedLikeASystemTypeIsMatchedAtOnce()
+        {
+            string vno = Transfer(Hosts.Company(), "13600000006", "", "移机");
+
+            Assert.Equal(2L, Hosts.Scalar("SELECT 服务类别 FROM SGD_工单信息 WHERE 系统单号=@p0", vno));
+        }
+
+        [Fact]
+        public void TranportData_CompanyWithoutServiceDistrictsStillGetsItsWorkOrder()
+        {
+            int corp = Hosts.Company();
+            Hosts.Exec("DELETE FROM CO_Config WHERE CorpID=@p0", corp);
+            string vno = Transfer(corp, "13600000005", "", "安装");
+
+            Assert.Equal("中韩街道张村社区海尔路9号", Hosts.Scalar("SELECT u.住址 FROM SGD_工单信息 w JOIN SBI_用户信息 u ON u.ID=w.用户 WHERE w.系统单号=@p0", vno));
         }
 
         [Fact]

@@ -10,6 +10,7 @@ INSERT INTO SBI_产品名称(产品名称) VALUES('冰箱');
 INSERT INTO SBI_产品品牌大类(产品品牌,产品大类,产品名称,型号采集) VALUES(1,'冰箱',1,0);
 INSERT INTO SBI_工单类别(工单类别,代码) VALUES('安装','AZ');
 INSERT INTO SBI_服务类别(服务类别,工单类别) VALUES('安装',1);
+INSERT INTO SBI_服务类别(服务类别,工单类别) VALUES('移机',1);
 INSERT INTO SBI_服务方式(服务方式) VALUES('上门');
 INSERT INTO SBI_厂商服务类别(产品品牌,厂商服务类别,工单类别,系统服务类别) VALUES(1,'安装',1,1);
 INSERT INTO SBI_厂商服务方式(产品品牌,厂商服务方式,系统服务方式) VALUES(1,'上门',1);
