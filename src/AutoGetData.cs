@@ -336,19 +336,17 @@ namespace DataService
                                 dicTempVNO.Clear();
 
                                 JArray ja = (JArray)joRoot["result"]["rows"];
-                                foreach (JToken jt in ja)
+                                foreach (JObject jotemp in ja)
                                 {
-                                    JObject jotemp = (JObject)jt;
-
                                     if (stopped) break;
-                                    if (dicVNO.ContainsKey(((object)jotemp["rowId"]).ToString())) continue;
+                                    if (dicVNO.ContainsKey(jotemp["rowId"].ToString())) continue;
 
                                     #region 获取大型号（验证型号）
 
                                     productModel = Util.GetJSOValue(jotemp["cprodVersion"]);
                                     if (string.IsNullOrEmpty(productModel))
                                     {
-                                        str2 = ((object)jotemp["faultDesc"]).ToString();
+                                        str2 = jotemp["faultDesc"].ToString();
                                         m = new Regex(@"型号：(.+?)(?=$|(\s+))").Match(str2);
                                         if (m.Success) productModel = m.Groups[1].Value;
                                     }
@@ -373,7 +371,7 @@ namespace DataService
 
                                     if ((mC == "") && (hC == "") && (oC == "") && (jotemp["otherTelephone2"] != null))
                                     {
-                                        str2 = ((object)jotemp["otherTelephone2"]).ToString();
+                                        str2 = jotemp["otherTelephone2"].ToString();
 
                                         m = new Regex(@"([\d]{11})\(M\)").Match(str2);
                                         if (m.Success) mC = m.Groups[1].Value;
@@ -440,7 +438,7 @@ namespace DataService
                                         , Util.GetStringSQLValue(buyDate)
                                         , Util.GetStringSQLValue(positionName)
                                         , Util.GetStringSQLValue(Util.GetJSOValue(jotemp["jiPeiOrderNo"]))));
-                                    dicTempVNO.Add(((object)jotemp["rowId"]).ToString(), DateTime.Now);
+                                    dicTempVNO.Add(jotemp["rowId"].ToString(), DateTime.Now);
                                 }
 
                                 if (listSql.Count > 0)
@@ -747,7 +745,7 @@ namespace DataService
                             new SqlParameter("@产品型号n", dr["产品型号"]),
                             new SqlParameter("@产品全称", getProductFullName(brandID, modelBK.产品名称, modelBK.ID, dr["产品型号"].ToString())),
                             new SqlParameter("@购买日期", string.IsNullOrEmpty(dr["购买日期"].ToString()) ? dr["接单时间"] : dr["购买日期"]),
-                            new SqlParameter("@购买商场", (object)null),
+                            new SqlParameter("@购买商场", null),
                             new SqlParameter("@登记时间", DateTime.Now),
                             new SqlParameter("@CorpID", corpID)
                         };
@@ -1237,9 +1235,8 @@ namespace DataService
                                 JArray ja = (JArray)joRoot["result"]["rows"];
                                 bool succeed = true;
                                 using DbOperator objDBComm = DbBridge.GetDbOperator(DBConnStr.CommonConnStr);
-                                foreach (JToken jt in ja)
+                                foreach (JObject jotemp in ja)
                                 {
-                                    JObject jotemp = (JObject)jt;
                                     listSql.Add(string.Format("IF NOT EXISTS(SELECT 1 FROM SBI_产品型号 WHERE 产品品牌={0} AND 产品型号='{3}')\r\nINSERT INTO SBI_产品型号(产品品牌,产品名称,产品大类,产品型号,型号编码,产品尺寸,状态)VALUES({0},{1},{2},'{3}','{4}',{5},1) \r\nELSE UPDATE SBI_产品型号 SET 产品名称={1},产品大类={2},型号编码='{4}' WHERE 产品品牌={0} AND 产品型号='{3}'"
                                         , brandID, Util.GetIntSQLValue(drKind["产品名称"].ToString()), drKind["ID"], sqlStr(jotemp["descc"]), sqlStr(jotemp["code"])
                                         , Util.GetIntSQLValue(getModelSizeFromModel(Util.GetJSOValue(jotemp["descc"])))));
@@ -1270,10 +1267,9 @@ namespace DataService
                         if ((bool)joResult["success"])
                         {
                             JArray ja = (JArray)joResult["result"]["rows"];
-                            foreach (JToken jt in ja)
+                            foreach (JObject jotemp in ja)
                             {
-                                JObject jotemp = (JObject)jt;
-                                if (((object)jotemp["descc"]).ToString() == model)
+                                if (jotemp["descc"].ToString() == model)
                                 {
                                     sql = string.Format("INSERT INTO SBI_产品型号(产品品牌,产品名称,产品大类,产品型号,型号编码,产品尺寸,状态)VALUES({0},{1},{2},'{3}','{4}',{5},1);Select @@IDENTITY;"
                                         , brandID, Util.GetIntSQLValue(drKind["产品名称"].ToString()), drKind["ID"], sqlStr(jotemp["descc"]), sqlStr(jotemp["code"])
@@ -1297,10 +1293,9 @@ namespace DataService
                         if ((bool)joResult["success"])
                         {
                             JArray ja = (JArray)joResult["result"]["rows"];
-                            foreach (JToken jt in ja)
+                            foreach (JObject jotemp in ja)
                             {
-                                JObject jotemp = (JObject)jt;
-                                if (((object)jotemp["descc"]).ToString() == model)
+                                if (jotemp["descc"].ToString() == model)
                                 {
                                     sql = string.Format("UPDATE SBI_产品型号 SET 产品名称={1},产品大类={2},型号编码='{4}' WHERE 产品品牌={0} AND 产品型号='{3}'"
                                         , brandID, Util.GetIntSQLValue(drKind["产品名称"].ToString()), drKind["ID"], sqlStr(jotemp["descc"]), sqlStr(jotemp["code"]));
@@ -1423,11 +1418,10 @@ namespace DataService
                     if ((bool)joRoot["success"])
                     {
                         JArray ja = (JArray)joRoot["result"]["rows"];
-                        foreach (JToken jt in ja)
+                        foreach (JObject jotemp in ja)
                         {
-                            JObject jotemp = (JObject)jt;
                             objDB.ExecSqlCommand(string.Format("UPDATE SGD_工单信息 SET 集配单号={1},订单号={2},代收货款={3} WHERE 系统单号='{0}'"
-                                            , sqlStr(((object)jotemp["rowId"]).ToString())
+                                            , sqlStr(jotemp["rowId"].ToString())
                                             , Util.GetStringSQLValue(Util.GetJSOValue(jotemp["jiPeiOrderNo"]))
                                             , Util.GetStringSQLValue(Util.GetJSOValue(jotemp["netOrderId"]))
                                             , Util.GetIntSQLValue(Util.GetJSOValue(jotemp["oughtReceiveNum"]))));
@@ -1518,9 +1512,8 @@ namespace DataService
                             {
                                 JArray ja = (JArray)joRoot["result"]["rows"];
 
-                                foreach (JToken jt in ja)
+                                foreach (JObject jotemp in ja)
                                 {
-                                    JObject jotemp = (JObject)jt;
                                     objDB.ExecSqlCommand(string.Format("UPDATE SGD_工单信息 SET 集配单号={1},订单号={2},代收货款={3} WHERE id={0}"
                                         , drSub["id"]
                                         , Util.GetStringSQLValue(Util.GetJSOValue(jotemp["jiPeiOrderNo"]))
