@@ -1172,8 +1172,7 @@ namespace DataService
                 new SqlParameter("@CorpID", corpID)
             };
             string str = "INSERT INTO SGD_工单日志(工单号,操作类型,操作内容,操作人,操作时间,CorpID)VALUES(@工单号,@操作类型,@操作内容,@操作人,GETDATE(),@CorpID)";
-            bool succeed = objDB.ExecSqlCommandForAffectRow(str, parms) > 0;
-            return succeed;
+            return objDB.ExecSqlCommandForAffectRow(str, parms) > 0;
         }
 
         /// <summary>
@@ -1316,8 +1315,7 @@ namespace DataService
         public static string getModelSizeFromModel(string model)
         { //提取型号中的尺寸数字
             Regex r = new Regex(@"(?:^|[a-zA-Z\-])([1-9][0-9]{1,5})");
-            Match m = null;
-            m = r.Match(model);
+            Match m = r.Match(model);
             if (m.Success)
             {
                 if (m.Groups[1].Value.Length > 3)
