@@ -148,9 +148,9 @@ namespace DataService
                 List<string> listSql = new List<string>();
                 string loginInfo = "";
                 string url;
-                string str = "";
+                string userName = "";
                 string str2 = "";
-                string str3;
+                string userInfoHtml;
                 JObject jo = null;
                 Match m = null;
                 CookieContainer cc;
@@ -249,8 +249,8 @@ namespace DataService
 
                         if (dr["品牌"].ToString() == ((int)EnBrand.Haier).ToString())
                         {
-                            str = dr["登录帐号"].ToString();
-                            if (!VCache.DicCC.ContainsKey(str))//处理登录
+                            userName = dr["登录帐号"].ToString();
+                            if (!VCache.DicCC.ContainsKey(userName))//处理登录
                             {
                                 url = "http://hcsp.haier.net:10001/login/login";
                                 str2 = dr["登录密码"].ToString();
@@ -262,7 +262,7 @@ namespace DataService
 
                                 str2 = ((JObject)JsonConvert.DeserializeObject(jsonRoot))["result"].ToString();
                                 jo = new JObject();
-                                jo.Add("userName", str);
+                                jo.Add("userName", userName);
                                 jo.Add("password", str2);
                                 jo.Add("remember", "true");
                                 jo.Add("kick", "false");
@@ -270,10 +270,10 @@ namespace DataService
                                 jo.Add("random", Guid.NewGuid().ToString());
 
                                 cc = HttpHelper_AnalogLogin.GetCooKie(url, Util.ParamJSON(jo), ref loginInfo);
-                                DataOperator.WriteLog(string.Format("账号：{0} 登录结果：{1}", str, loginInfo));
+                                DataOperator.WriteLog(string.Format("账号：{0} 登录结果：{1}", userName, loginInfo));
                                 if (loginInfo != "\"\"")
                                 {
-                                    objDB.ExecSqlCommand(string.Format("INSERT INTO SGD_工单采集日志(CorpID,LogType,Detail)VALUES({0},{1},'账号{2}登录失败：{3}')", dr["CorpID"], (int)EnGetInfoLogTypeOld.登录失败, sqlStr(str), sqlStr(loginInfo)));
+                                    objDB.ExecSqlCommand(string.Format("INSERT INTO SGD_工单采集日志(CorpID,LogType,Detail)VALUES({0},{1},'账号{2}登录失败：{3}')", dr["CorpID"], (int)EnGetInfoLogTypeOld.登录失败, sqlStr(userName), sqlStr(loginInfo)));
                                     if (loginInfo.IndexOf("密码错误") != -1) objDB.ExecSqlCommand(string.Format("UPDATE SBC_厂商系统信息 SET 自动采集={0},错误提示='用户名或密码错误！' WHERE AI={1}", (int)EnBool.False, dr["AI"]));
                                     else if (loginInfo.IndexOf("不存在") != -1) objDB.ExecSqlCommand(string.Format("UPDATE SBC_厂商系统信息 SET 自动采集={0},错误提示='用户名不存在！' WHERE AI={1}", (int)EnBool.False, dr["AI"]));
                                     else if (loginInfo.IndexOf("用户已经登录") != -1)
@@ -292,10 +292,10 @@ namespace DataService
                                 }
                                 else
                                 {
-                                    objDB.ExecSqlCommand(string.Format("INSERT INTO SGD_工单采集日志(CorpID,LogType,Detail)VALUES({0},{1},'账号{2}登录成功')", dr["CorpID"], (int)EnGetInfoLogTypeOld.登录成功, sqlStr(str)));
+                                    objDB.ExecSqlCommand(string.Format("INSERT INTO SGD_工单采集日志(CorpID,LogType,Detail)VALUES({0},{1},'账号{2}登录成功')", dr["CorpID"], (int)EnGetInfoLogTypeOld.登录成功, sqlStr(userName)));
                                     objDB.ExecSqlCommand(string.Format("UPDATE SBC_厂商系统信息 SET 错误提示=NULL WHERE AI={0} AND 错误提示 IS NOT NULL", dr["AI"]));
                                 }
-                                VCache.DicCC.Add(str, cc);
+                                VCache.DicCC.Add(userName, cc);
                             }
 
                             if (!dicFirst[id])
@@ -322,10 +322,10 @@ namespace DataService
                             jo.Add("rows", 1000);
 
 
-                            jsonRoot = HttpHelper_AnalogLogin.GetHTMLByPost("http://hcsp.haier.net:10001/order/feedbackService/api", Util.ParamJSON(jo), VCache.DicCC[str]);
+                            jsonRoot = HttpHelper_AnalogLogin.GetHTMLByPost("http://hcsp.haier.net:10001/order/feedbackService/api", Util.ParamJSON(jo), VCache.DicCC[userName]);
                             if (!jsonRoot.StartsWith("{"))
                             {
-                                VCache.DicCC.Remove(str);
+                                VCache.DicCC.Remove(userName);
                                 continue;
                             }
 
@@ -355,17 +355,17 @@ namespace DataService
 
                                     #region 用户电话
                                     url = string.Format("http://hcsp.haier.net:10001/order/feedbackService/common/userBaseInfo?woId={0}", jotemp["rowId"]);
-                                    str3 = HttpHelper_AnalogLogin.GetHTML(url, VCache.DicCC[str]);
+                                    userInfoHtml = HttpHelper_AnalogLogin.GetHTML(url, VCache.DicCC[userName]);
 
-                                    m = new Regex(@"移动电话</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([0-9-]{7,})""></td>").Match(str3);
+                                    m = new Regex(@"移动电话</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([0-9-]{7,})""></td>").Match(userInfoHtml);
                                     if (m.Success) mC = m.Groups[1].Value;
                                     else mC = "";
 
-                                    m = new Regex(@"家庭电话</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([0-9-]{7,})""></td>").Match(str3);
+                                    m = new Regex(@"家庭电话</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([0-9-]{7,})""></td>").Match(userInfoHtml);
                                     if (m.Success) hC = m.Groups[1].Value;
                                     else hC = "";
 
-                                    m = new Regex(@"办公电话</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([0-9-]{7,})""></td>").Match(str3);
+                                    m = new Regex(@"办公电话</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([0-9-]{7,})""></td>").Match(userInfoHtml);
                                     if (m.Success) oC = m.Groups[1].Value;
                                     else oC = "";
 
@@ -386,17 +386,17 @@ namespace DataService
                                     #endregion
 
                                     #region 地址
-                                    m = new Regex(@"服务区域</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([^""]+)""></td>").Match(str3);
+                                    m = new Regex(@"服务区域</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([^""]+)""></td>").Match(userInfoHtml);
                                     if (m.Success) address = m.Groups[1].Value;
                                     else address = "";
 
-                                    m = new Regex(@"路名</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([^""]*)""></td>").Match(str3);
+                                    m = new Regex(@"路名</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([^""]*)""></td>").Match(userInfoHtml);
                                     if (m.Success) positionName = m.Groups[1].Value;
                                     else positionName = "";
 
                                     if (string.IsNullOrEmpty(positionName))
                                     {
-                                        m = new Regex(@"具体位置</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([^""]*)""></td>").Match(str3);
+                                        m = new Regex(@"具体位置</td>[\s]+<td><input class=""easyui-textbox"" data-options=""readonly:true"" value=""([^""]*)""></td>").Match(userInfoHtml);
                                         if (m.Success) positionName = m.Groups[1].Value;
                                         else positionName = "";
                                     }
@@ -456,7 +456,7 @@ namespace DataService
                             }
                         }
 
-                        tranportData(dr, str);
+                        tranportData(dr, userName);
 
                         objDB.ExecSqlCommand(string.Format("DELETE SGD_工单自动采集 WHERE 状态=1 AND CorpID={0} AND 品牌={1} AND 子公司{2} AND DateAdd(hour,{3},采集时间)<GETDATE()"
                             , dr["CorpID"], dr["品牌"], (string.IsNullOrEmpty(dr["结算公司"].ToString()) ? " IS NULL" : "=" + dr["结算公司"]), dicReadSpan[id] * 2));
@@ -528,7 +528,7 @@ namespace DataService
             string errorMsg = string.Empty;
             bool succeed = true;
             bool rollBack = true;
-            string str = string.Empty;
+            string sql = string.Empty;
             List<string> listStr = new List<string>();
 
             string memberID = "";
@@ -621,7 +621,7 @@ namespace DataService
                             tel2 = dr["家庭电话"].ToString();
                             memberID = lorralor.Database.DBCache.GetNewLongIDFromAuto("SBI_用户信息", "ID", corpID, objDB).ToString();
 
-                            str = "INSERT INTO SBI_用户信息(ID,姓名,用户类别,电话1,电话2,电话3,省,市,区县,乡镇,村,位置,住址,详细地址,交通距离,登记时间,CorpID)\r\nVALUES(@ID,@姓名,1,@电话1,@电话2,@电话3,@省,@市,@区县,@乡镇,@村,@位置,@住址,@详细地址,@交通距离,@登记时间,@CorpID)";
+                            sql = "INSERT INTO SBI_用户信息(ID,姓名,用户类别,电话1,电话2,电话3,省,市,区县,乡镇,村,位置,住址,详细地址,交通距离,登记时间,CorpID)\r\nVALUES(@ID,@姓名,1,@电话1,@电话2,@电话3,@省,@市,@区县,@乡镇,@村,@位置,@住址,@详细地址,@交通距离,@登记时间,@CorpID)";
 
                             SqlParameter[] parmsMI = new SqlParameter[]{
                             new SqlParameter("@ID", memberID),
@@ -642,7 +642,7 @@ namespace DataService
                             new SqlParameter("@CorpID",corpID)
                             };
 
-                            succeed = objDB.ExecSqlCommandForAffectRow(str, parmsMI) > 0;
+                            succeed = objDB.ExecSqlCommandForAffectRow(sql, parmsMI) > 0;
                             if (!succeed) break;
                         }
                         else
@@ -658,7 +658,7 @@ namespace DataService
                             if (!string.IsNullOrEmpty(drMI["电话3"].ToString()) && !listStr.Contains(drMI["电话3"].ToString())) listStr.Add(drMI["电话3"].ToString());
                             if (!string.IsNullOrEmpty(dr["其它电话"].ToString()) && !listStr.Contains(dr["其它电话"].ToString())) listStr.Add(dr["其它电话"].ToString());
 
-                            str = string.Format("UPDATE SBI_用户信息 SET 电话1=@电话1,电话2=@电话2,电话3=@电话3 WHERE ID={0}", drMI["ID"]);
+                            sql = string.Format("UPDATE SBI_用户信息 SET 电话1=@电话1,电话2=@电话2,电话3=@电话3 WHERE ID={0}", drMI["ID"]);
 
                             SqlParameter[] parmsMI = new SqlParameter[]{
                                 new SqlParameter("@电话1", (listStr.Count > 0 ? listStr[0] : null)),
@@ -666,7 +666,7 @@ namespace DataService
                                 new SqlParameter("@电话3", (listStr.Count > 2 ? listStr[2] : null))
                              };
 
-                            succeed = objDB.ExecSqlCommandForAffectRow(str, parmsMI) >= 0;
+                            succeed = objDB.ExecSqlCommandForAffectRow(sql, parmsMI) >= 0;
                             if (!succeed) break;
 
                             if (objDB.CheckExistRecord("SGD_工单信息", string.Format("用户={0} AND 产品品牌={1} AND 系统单号 IS NULL AND 工单状态<{2}", memberID, brandID, (int)EnWOToolStatus.完工)))
@@ -734,7 +734,7 @@ namespace DataService
 
                         #region 用户产品信息
                         productID = lorralor.Database.DBCache.GetNewLongIDFromAuto("SBI_用户产品信息", "ID", corpID, objDB).ToString();
-                        str = "INSERT INTO SBI_用户产品信息(ID,用户,产品品牌,产品名称,产品大类,产品型号,产品型号n,产品全称,购买日期,购买商场,台数,登记时间,CorpID)\r\n                        VALUES(@ID,@用户,@产品品牌,@产品名称,@产品大类,@产品型号,@产品型号n,@产品全称,@购买日期,@购买商场,1,@登记时间,@CorpID)";
+                        sql = "INSERT INTO SBI_用户产品信息(ID,用户,产品品牌,产品名称,产品大类,产品型号,产品型号n,产品全称,购买日期,购买商场,台数,登记时间,CorpID)\r\n                        VALUES(@ID,@用户,@产品品牌,@产品名称,@产品大类,@产品型号,@产品型号n,@产品全称,@购买日期,@购买商场,1,@登记时间,@CorpID)";
                         SqlParameter[] parmsUP = new SqlParameter[]{
                             new SqlParameter("@ID", productID),
                             new SqlParameter("@用户", memberID),
@@ -750,7 +750,7 @@ namespace DataService
                             new SqlParameter("@CorpID", corpID)
                         };
 
-                        succeed = objDB.ExecSqlCommandForAffectRow(str, parmsUP) > 0;
+                        succeed = objDB.ExecSqlCommandForAffectRow(sql, parmsUP) > 0;
                         if (!succeed) break;
                         #endregion
 
@@ -761,7 +761,7 @@ namespace DataService
                             succeed = false;
                             break;
                         }
-                        str = "INSERT INTO SGD_工单信息(工单号,工单性质,用户,产品品牌,用户产品,工单类别,保修类型,服务类别,服务方式,保修类型0,服务类别0,服务方式0,厂商服务类别,厂商服务方式,信息来源,系统单号,来源单号,是否网单,订单来源,订单号,集配单号,紧急工单,代收货款,反映情况,要求服务时间,联系次数,接单时间,工单状态,SubID,CorpID,zdcj)\r\n                        VALUES(@工单号,@工单性质, @用户,@产品品牌,@用户产品,@工单类别,@保修类型,@服务类别,@服务方式,@保修类型,@服务类别,@服务方式,@厂商服务类别,@厂商服务方式,@信息来源,@系统单号,@来源单号,@是否网单,@订单来源,@订单号,@集配单号,@紧急工单,@代收货款,@反映情况,@要求服务时间,@联系次数, @接单时间,@工单状态,@SubID,@CorpID,1)";
+                        sql = "INSERT INTO SGD_工单信息(工单号,工单性质,用户,产品品牌,用户产品,工单类别,保修类型,服务类别,服务方式,保修类型0,服务类别0,服务方式0,厂商服务类别,厂商服务方式,信息来源,系统单号,来源单号,是否网单,订单来源,订单号,集配单号,紧急工单,代收货款,反映情况,要求服务时间,联系次数,接单时间,工单状态,SubID,CorpID,zdcj)\r\n                        VALUES(@工单号,@工单性质, @用户,@产品品牌,@用户产品,@工单类别,@保修类型,@服务类别,@服务方式,@保修类型,@服务类别,@服务方式,@厂商服务类别,@厂商服务方式,@信息来源,@系统单号,@来源单号,@是否网单,@订单来源,@订单号,@集配单号,@紧急工单,@代收货款,@反映情况,@要求服务时间,@联系次数, @接单时间,@工单状态,@SubID,@CorpID,1)";
                         SqlParameter[] parms = new SqlParameter[]{
                             new SqlParameter("@工单号", workOrderVNO),
                             new SqlParameter("@工单性质",(modelBK.产品名称 == 28 && dr["产品型号"].ToString().IndexOf("室外机") != -1)?(int)EnWOType.机组:(int)EnWOType.单机),
@@ -792,7 +792,7 @@ namespace DataService
                             new SqlParameter("@CorpID", corpID)
                         };
 
-                        succeed = objDB.ExecSqlCommandForAffectRow(str, parms) > 0;
+                        succeed = objDB.ExecSqlCommandForAffectRow(sql, parms) > 0;
                         if (!succeed)
                         {
                             break;
@@ -1171,8 +1171,8 @@ namespace DataService
                 new SqlParameter("@操作人", "自动采集"),
                 new SqlParameter("@CorpID", corpID)
             };
-            string str = "INSERT INTO SGD_工单日志(工单号,操作类型,操作内容,操作人,操作时间,CorpID)VALUES(@工单号,@操作类型,@操作内容,@操作人,GETDATE(),@CorpID)";
-            return objDB.ExecSqlCommandForAffectRow(str, parms) > 0;
+            string sql = "INSERT INTO SGD_工单日志(工单号,操作类型,操作内容,操作人,操作时间,CorpID)VALUES(@工单号,@操作类型,@操作内容,@操作人,GETDATE(),@CorpID)";
+            return objDB.ExecSqlCommandForAffectRow(sql, parms) > 0;
         }
 
         /// <summary>
@@ -1343,9 +1343,9 @@ namespace DataService
 
             string url = "";
             string loginInfo = "";
-            string url2 = "";
+            string password = "";
             string userName;
-            string str;
+            string jsonRoot;
             JObject jo = null;
 
             using DbOperator objDB = DbBridge.GetDbOperator(DBConnStr.DataConnStr);//线程开启可能会导致连接过多问题
@@ -1363,16 +1363,16 @@ namespace DataService
                     if (!VCache.DicCC.ContainsKey(userName))
                     {
                         url = "http://hcsp.haier.net:10001/login/login";
-                        url2 = dr["登录密码"].ToString();
-                        str = HttpHelper_AnalogLogin.GetHTMLByPost("http://hcsp.haier.net:10001/login/encrypt", string.Format("source={0}", url2));
-                        if (!str.StartsWith("{"))
+                        password = dr["登录密码"].ToString();
+                        jsonRoot = HttpHelper_AnalogLogin.GetHTMLByPost("http://hcsp.haier.net:10001/login/encrypt", string.Format("source={0}", password));
+                        if (!jsonRoot.StartsWith("{"))
                         {
                             continue;
                         }
-                        url2 = ((JObject)JsonConvert.DeserializeObject(str))["result"].ToString();
+                        password = ((JObject)JsonConvert.DeserializeObject(jsonRoot))["result"].ToString();
                         jo = new JObject();
                         jo.Add("userName", userName);
-                        jo.Add("password", url2);
+                        jo.Add("password", password);
                         jo.Add("remember", "true");
                         jo.Add("kick", "false");
                         jo.Add("captcha", "");
@@ -1405,14 +1405,14 @@ namespace DataService
                     jo.Add("rows", 1000);
 
 
-                    str = HttpHelper_AnalogLogin.GetHTMLByPost("http://hcsp.haier.net:10001/order/feedbackService/api", Util.ParamJSON(jo), VCache.DicCC[userName]);
-                    if (!str.StartsWith("{"))
+                    jsonRoot = HttpHelper_AnalogLogin.GetHTMLByPost("http://hcsp.haier.net:10001/order/feedbackService/api", Util.ParamJSON(jo), VCache.DicCC[userName]);
+                    if (!jsonRoot.StartsWith("{"))
                     {
                         r = false;
                         continue;
                     }
 
-                    JObject joRoot = (JObject)JsonConvert.DeserializeObject(str);
+                    JObject joRoot = (JObject)JsonConvert.DeserializeObject(jsonRoot);
                     if ((bool)joRoot["success"])
                     {
                         JArray ja = (JArray)joRoot["result"]["rows"];
