@@ -482,7 +482,7 @@ namespace DataService
 
                     if (stopped) break;
 
-                    Thread.Sleep(sleepMinutes * 1 * 60 * 1000);
+                    Thread.Sleep(sleepMinutes * 60 * 1000);
                     allRunComplete = false;
 
                     errTimes = 0;
@@ -507,7 +507,7 @@ namespace DataService
                     return;
                 }
 
-                System.Threading.Thread.Sleep(1000 * 60 * 3);
+                System.Threading.Thread.Sleep(1000 * 60 * sleepMinutes);
                 createNewDB();
                 objDB.ExecSqlCommand(string.Format("INSERT INTO SGD_工单采集日志(CorpID,LogType,Detail)VALUES(0,{0},'{1}\r\n{2}\r\n{3}')", (int)EnGetInfoLogTypeOld.未知异常, sqlStr(ex.Message), sqlStr(ex.StackTrace), sqlStr(ex.TargetSite)));
                 ThreadPool.QueueUserWorkItem(delegate(object obj) { DoWork(); });
