@@ -317,7 +317,7 @@ namespace DataService
                             }
                             jo.Add("ifWd", "");
                             jo.Add("dateQuery", 1);
-                            jo.Add("ifAcceptList[]", dicFirst[id] ? 50 : 50);
+                            jo.Add("ifAcceptList[]", 50);
                             jo.Add("page", 1);
                             jo.Add("rows", 1000);
 
